@@ -84,7 +84,7 @@ public sealed class AdxOfflineStore
                     bool success;
                     // The stream is disposed before File.Delete, so the file is no longer held
                     // open when it is removed.
-                    await using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         success = await ingestAsync(stream, cancellationToken).ConfigureAwait(false);
                     }

@@ -5,5 +5,5 @@ namespace DraraTra.Agent.Core.Agent;
 /// </summary>
 public sealed record AgentClientState(
     RegistrationState State,
-    string? PendingId
+    string? PendingId = null
 );

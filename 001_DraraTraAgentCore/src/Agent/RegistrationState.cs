@@ -1,0 +1,8 @@
+namespace DraraTra.Agent.Core.Agent;
+
+public enum RegistrationState
+{
+    Unregistered,
+    Pending,
+    Active
+}

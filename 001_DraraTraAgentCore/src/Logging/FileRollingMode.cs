@@ -1,0 +1,8 @@
+namespace DraraTra.Agent.Core.Logging;
+
+public enum FileRollingMode
+{
+    None,
+    Hourly,
+    Daily
+}
