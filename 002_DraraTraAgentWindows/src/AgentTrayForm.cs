@@ -433,7 +433,7 @@ public class AgentTrayForm : Form
 
     private void UpdateRegisterButton(AgentClientState state)
     {
-        var showRegister = state.State == RegistrationState.PendingApproval
+        var showRegister = state.State == RegistrationState.Pending
                            && !string.IsNullOrWhiteSpace(state.PendingId);
         registerButton.Visible = showRegister;
         ArrangeActionButtons(showRegister);
