@@ -60,7 +60,10 @@ internal static class Program
             .BuildServiceProvider();
 
         Directory.CreateDirectory(dataFolder);
-        services.GetRequiredService<AgentRegistrationService>().Start();
+        var agentService = services.GetRequiredService<AgentRegistrationService>();
+        agentService.Start();
+        // Rows carry the agent ID, which the service takes from its key as it starts.
+        SpinWait.SpinUntil(() => agentService.AgentId.Length > 0, TimeSpan.FromSeconds(5));
         services.GetRequiredService<AdxWindowActivityIngestor>().Start();
         services.GetRequiredService<AdxSystemStateIngestor>().Start();
         return services;
