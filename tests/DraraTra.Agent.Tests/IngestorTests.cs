@@ -55,8 +55,8 @@ public class IngestorTests
 
         backend.Stop();
         ingestor.Start();
-        Wait.Until(() => ingestor.LastAdxFailureUtc is not null);
-        Assert.Equal(1, ingestor.PendingOfflineCount);
+        Wait.Until(() => ingestor.PendingOfflineCount == 1);
+        Assert.NotNull(ingestor.LastAdxFailureUtc);
         Assert.False(ingestor.IsAdxConnected);
 
         backend.Start();
