@@ -597,9 +597,10 @@ public class AgentTrayForm : Form
         _connectivityRefreshTimer.Stop();
         _connectivityRefreshTimer.Tick -= ConnectivityRefreshTimer_Tick;
         _connectivityRefreshTimer.Dispose();
-        // These images were created by this form and are released here.
+        // These images and the tray icon were created by this form and are released here.
         avatarPictureBox.Image?.Dispose();
         stopWarningPictureBox.Image?.Dispose();
+        notifyIcon.Dispose();
         base.OnFormClosed(e);
     }
 

@@ -12,7 +12,9 @@ public class RegistrationTests
             ApiBaseUrl = apiBaseUrl,
             StateFilePath = Path.Combine(folder, "agent-state.json"),
             PendingPollInterval = TimeSpan.FromMilliseconds(200),
-            HeartbeatInterval = TimeSpan.FromMilliseconds(500)
+            HeartbeatInterval = TimeSpan.FromMilliseconds(500),
+            HeartbeatFilePath = Path.Combine(folder, "heartbeat.txt"),
+            HeartbeatFileInterval = TimeSpan.FromMilliseconds(500)
         };
         return new AgentRegistrationService(options, new AgentKeyProvider(Path.Combine(folder, "agent.key")), NullLogger<AgentRegistrationService>.Instance);
     }
@@ -32,7 +34,8 @@ public class RegistrationTests
     public void RegistersIsClaimedThenCallsSignedEndpointsAndSendsHeartbeats()
     {
         using var backend = new StubBackend();
-        using var service = NewService(backend.BaseUrl, NewFolder());
+        var folder = NewFolder();
+        using var service = NewService(backend.BaseUrl, folder);
         AgentAppConfig? changed = null;
         service.AppConfigChanged += (_, e) => changed = e.Config;
         service.Start();
@@ -47,7 +50,20 @@ public class RegistrationTests
         Assert.Equal(accountId, service.AccountId);
         Assert.Equal(backend.BaseUrl, changed!.AdxCluster);
         Assert.True(changed.HasRequiredSettings());
-        Wait.Until(() => backend.Output.Contains("Heartbeat from " + service.AgentId));
+        // The heartbeat file holds the time of a heartbeat that the hub received.
+        Wait.Until(() => ReadHeartbeatFile(folder) is { Length: > 0 } time && backend.Output.Contains($"Heartbeat from {service.AgentId} at {time}"));
+    }
+
+    private static string ReadHeartbeatFile(string folder)
+    {
+        try
+        {
+            return File.ReadAllText(Path.Combine(folder, "heartbeat.txt"));
+        }
+        catch (IOException)
+        {
+            return "";
+        }
     }
 
     [Fact]

@@ -45,13 +45,35 @@ public sealed class TrayHost : IDisposable
 
     public T Field<T>(string name) => (T)typeof(AgentTrayForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form);
 
+    /// <summary>
+    /// False once the form has closed and its UI thread has ended.
+    /// </summary>
+    public bool Running => _ui.IsAlive;
+
+    /// <summary>
+    /// Clicks the Stop button, then the named button of the modal dialog it opens, on the
+    /// dialog's own thread, and waits for the dialog to close.
+    /// </summary>
+    public void AnswerStop(string buttonText)
+    {
+        _form!.BeginInvoke(new Action(() => Field<Button>("stopButton").PerformClick()));
+        Form? dialog = null;
+        Wait.Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Stop DraraTra Agent")) is not null);
+        dialog!.BeginInvoke(new Action(() => dialog.Controls.OfType<Button>().Single(button => button.Text == buttonText).PerformClick()));
+        Wait.Until(() => dialog.IsDisposed);
+    }
+
     public void Dispose()
     {
-        _form!.Invoke(new Action(() =>
+        if (_ui.IsAlive)
         {
-            typeof(AgentTrayForm).GetField("_allowClose", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, true);
-            _form.Close();
-        }));
+            _form!.Invoke(new Action(() =>
+            {
+                typeof(AgentTrayForm).GetField("_allowClose", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, true);
+                _form.Close();
+            }));
+        }
+
         _ui.Join();
         _services!.Dispose();
     }
@@ -83,6 +105,40 @@ public class TrayFormTests
         backend.Stop();
         tray.Read(form => form.Text = "Activity while offline");
         Wait.Until(() => tray.Read(_ => status.Text) == "Offline mode");
+    }
+
+    [Fact]
+    public void StopAsksFirstThenClosesAndRecordsShutdown()
+    {
+        using var backend = new StubBackend();
+        using (var tray = new TrayHost(NewFolder(), backend.BaseUrl))
+        {
+            var service = tray.Services.GetRequiredService<AgentRegistrationService>();
+            Wait.Until(() => service.CurrentState.State == RegistrationState.Pending);
+            backend.Claim(service.CurrentState.PendingId!);
+            Wait.Until(() => service.LatestAppConfig is not null);
+
+            tray.AnswerStop("Cancel");
+            Assert.True(tray.Read(form => form.Visible));
+            Assert.True(service.IsApiConnected);
+
+            tray.AnswerStop("Stop Agent");
+            Wait.Until(() => !tray.Running);
+            // The form released its tray icon, so nothing is left for a finalizer to hide at exit.
+            Assert.Null(tray.Field<NotifyIcon>("notifyIcon").Icon);
+        }
+
+        Assert.Contains("\"stateType\":\"Shutdown\"", backend.Rows("SystemState").Last());
+    }
+
+    [Fact]
+    public void HideHidesTheFormAndTrayOpenShowsIt()
+    {
+        using var tray = new TrayHost(NewFolder(), "http://127.0.0.1:9");
+        var hide = tray.Field<Button>("hideButton");
+        Assert.False(tray.Read(form => { hide.PerformClick(); return form.Visible; }));
+        var open = tray.Field<ToolStripMenuItem>("trayOpen");
+        Assert.True(tray.Read(form => { open.PerformClick(); return form.Visible; }));
     }
 
     [Fact]
