@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using DraraTra.Agent.Core.Agent;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -113,10 +116,59 @@ public class RegistrationTests
             pendingId = service.CurrentState.PendingId!;
         }
 
-        // The backend is gone, so the only source of the pending ID is the state file.
-        using var restarted = NewService("http://127.0.0.1:9", folder);
-        restarted.Start();
-        Wait.Until(() => restarted.CurrentState.PendingId == pendingId);
-        Assert.Contains(pendingId, restarted.GetPendingClaimUrl());
+        // The backend is gone, so the only source of the pending ID is the state file, named here
+        // by a bare file name in the current folder.
+        var currentFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        try
+        {
+            using var restarted = NewService("http://127.0.0.1:9", "");
+            restarted.Start();
+            Wait.Until(() => restarted.CurrentState.PendingId == pendingId);
+            Assert.Contains(pendingId, restarted.GetPendingClaimUrl());
+        }
+        finally
+        {
+            Environment.CurrentDirectory = currentFolder;
+        }
+    }
+
+    [Fact]
+    public void FailedCallAfterActivationWaitsBeforeTheNextPass()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        // This backend knows the agent as registered, then breaks off every other answer, as a
+        // network that goes down does.
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        var pendingCalls = 0;
+        Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = listener.GetContext();
+                if (context.Request.Url.AbsolutePath != "/agent/pending")
+                {
+                    context.Response.ContentLength64 = 1;
+                    context.Response.Abort();
+                    continue;
+                }
+
+                Interlocked.Increment(ref pendingCalls);
+                var body = Encoding.UTF8.GetBytes("{\"status\":\"Active\"}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+
+        using var service = NewService(url, NewFolder());
+        service.Start();
+        Wait.Until(() => service.CurrentState.State == RegistrationState.Active);
+        Thread.Sleep(2000);
+        Assert.Equal(1, Volatile.Read(ref pendingCalls));
     }
 }

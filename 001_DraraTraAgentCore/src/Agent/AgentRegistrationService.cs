@@ -213,7 +213,7 @@ public sealed class AgentRegistrationService : IDisposable
     /// <summary>
     /// Each pass registers (or confirms registration), polls while Pending, then stays in the
     /// heartbeat loop while Active. Any non-cancellation failure is logged and the pass restarts
-    /// after 5 seconds, unless the state is already Active.
+    /// after 5 seconds.
     /// </summary>
     private async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -249,10 +249,7 @@ public sealed class AgentRegistrationService : IDisposable
                     _logger.LogWarning(ex, "Registration reconciliation failed.");
                 }
 
-                if (_state.State != RegistrationState.Active)
-                {
-                    await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
-                }
+                await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException)
@@ -267,7 +264,7 @@ public sealed class AgentRegistrationService : IDisposable
     private void InitializeKeysAndState()
     {
         // The state directory must exist before SetState first writes the state file.
-        Directory.CreateDirectory(Path.GetDirectoryName(_options.StateFilePath) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_options.StateFilePath)) ?? ".");
 
         (_ecdsa, _publicKeySpki) = _keyProvider.LoadOrCreateKeypair();
         // The agent ID is the lowercase hex SHA-256 of the SPKI public key, always 64 characters.
@@ -494,7 +491,7 @@ public sealed class AgentRegistrationService : IDisposable
                 // A new URL is built for each connection attempt, so every connect gets a fresh
                 // timestamp and nonce.
                 var hubUrl = BuildSignedHubUrl();
-                var connection = new HubConnectionBuilder()
+                await using var connection = new HubConnectionBuilder()
                     .WithUrl(hubUrl)
                     .Build();
 
@@ -838,7 +835,7 @@ public sealed class AgentRegistrationService : IDisposable
 
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)) ?? ".");
                 File.WriteAllText(path, timestampUtc.ToString("O"));
                 _lastHeartbeatFileUtc = timestampUtc;
             }
