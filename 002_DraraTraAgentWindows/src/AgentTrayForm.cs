@@ -136,8 +136,10 @@ public class AgentTrayForm : Form
         try
         {
             using var stream = typeof(AgentTrayForm).Assembly.GetManifestResourceStream("DraraTra.Agent.Windows.Resources.avatar.png");
-            // A missing resource leaves the avatar empty instead of failing.
-            return stream is null ? null : Image.FromStream(stream);
+            // A missing resource leaves the avatar empty instead of failing. The image is copied
+            // into a bitmap, as an image read from a stream needs that stream kept open.
+            using var image = stream is null ? null : Image.FromStream(stream);
+            return image is null ? null : new Bitmap(image);
         }
         catch
         {
