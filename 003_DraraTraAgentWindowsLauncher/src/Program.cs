@@ -54,7 +54,7 @@ internal static class Program
                 return 3;
             }
 
-            var process = existing.Length == 1
+            using var process = existing.Length == 1
                 ? existing[0]
                 : StartAgent(agentPath);
 
