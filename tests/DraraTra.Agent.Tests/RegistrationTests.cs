@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DraraTra.Agent.Core.Agent;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -136,10 +135,7 @@ public class RegistrationTests
     [Fact]
     public void FailedCallAfterActivationWaitsBeforeTheNextPass()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
+        var url = StubBackend.FreeLoopbackUrl() + "/";
         // This backend knows the agent as registered, then breaks off every other answer, as a
         // network that goes down does.
         using var listener = new HttpListener();
