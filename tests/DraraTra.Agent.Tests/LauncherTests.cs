@@ -5,7 +5,7 @@ namespace DraraTra.Agent.Tests;
 public class LauncherTests
 {
     private static readonly string Launcher = Path.GetFullPath(Path.Combine(
-        AppContext.BaseDirectory, "..", "..", "..", "..", "..", "003_DraraTraAgentWindowsLauncher", "bin", "Debug", "net48", "DraraTra.Agent.Windows.Launcher.exe"));
+        AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src", "DraraTra.Agent.Windows.Launcher", "bin", "Debug", "net48", "DraraTra.Agent.Windows.Launcher.exe"));
 
     private static Process StartLauncher(string dataHome, string agentPath)
     {
