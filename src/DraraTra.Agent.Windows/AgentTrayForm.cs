@@ -12,9 +12,9 @@ public class AgentTrayForm : Form
     private const string HomeUrl = "http://localhost:5174";
     private const string ApiDocsPath = "/scalar";
     private const string LauncherStopEventName = "DraraTra.Agent.Windows.Launcher.Stop";
-    private static readonly Point TopActionButtonLocation = new(24, 136);
-    private static readonly Point MiddleActionButtonLocation = new(24, 176);
-    private static readonly Point BottomActionButtonLocation = new(24, 218);
+    private static readonly Point FirstActionButtonLocation = new(24, 136);
+    private static readonly Point SecondActionButtonLocation = new(24, 176);
+    private static readonly Point ThirdActionButtonLocation = new(24, 218);
     private static readonly Point FourthActionButtonLocation = new(24, 270);
 
     private readonly ILogger<AgentTrayForm> _logger;
@@ -461,9 +461,9 @@ public class AgentTrayForm : Form
     {
         if (showRegister)
         {
-            registerButton.Location = TopActionButtonLocation;
-            openAppButton.Location = MiddleActionButtonLocation;
-            hideButton.Location = BottomActionButtonLocation;
+            registerButton.Location = FirstActionButtonLocation;
+            openAppButton.Location = SecondActionButtonLocation;
+            hideButton.Location = ThirdActionButtonLocation;
             stopButton.Location = FourthActionButtonLocation;
             UpdateStopWarningPosition();
             return;
@@ -471,10 +471,10 @@ public class AgentTrayForm : Form
 
         // Without registration, the register slot is left empty and the stop button keeps its
         // fourth position.
-        openAppButton.Location = TopActionButtonLocation;
-        hideButton.Location = MiddleActionButtonLocation;
+        openAppButton.Location = FirstActionButtonLocation;
+        hideButton.Location = SecondActionButtonLocation;
         stopButton.Location = FourthActionButtonLocation;
-        registerButton.Location = BottomActionButtonLocation;
+        registerButton.Location = ThirdActionButtonLocation;
         UpdateStopWarningPosition();
     }
 
