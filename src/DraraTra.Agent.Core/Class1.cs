@@ -1,7 +1,7 @@
 namespace DraraTra.Agent.Core;
 
 /// <summary>
-/// Empty placeholder type with no members; nothing in the shown code uses it.
+/// Empty placeholder type with no members; nothing uses it.
 /// </summary>
 public class Class1
 {
