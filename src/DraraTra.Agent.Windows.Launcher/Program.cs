@@ -116,8 +116,7 @@ internal static class Program
                 // Creates the logs folder on every write, so the log still works if it is removed
                 // while running.
                 Directory.CreateDirectory(Path.GetDirectoryName(LogFilePath) ?? ".");
-                var line = $"{DateTimeOffset.UtcNow:O} {message}";
-                File.AppendAllText(LogFilePath, line + Environment.NewLine);
+                File.AppendAllText(LogFilePath, $"{DateTimeOffset.UtcNow:O} {message}{Environment.NewLine}");
             }
             catch
             {

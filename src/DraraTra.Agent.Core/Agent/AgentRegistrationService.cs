@@ -464,8 +464,7 @@ public sealed class AgentRegistrationService : IDisposable
             _logger.LogDebug("Signed request success: {Path}", path);
             if (_logger.IsEnabled(LogLevel.Trace))
             {
-                var maskedPayload = MaskJsonPayload(payload);
-                _logger.LogTrace("Signed response payload: {Payload}", maskedPayload);
+                _logger.LogTrace("Signed response payload: {Payload}", MaskJsonPayload(payload));
             }
 
             // Only the appconfig response updates the cached configuration. The hello response is

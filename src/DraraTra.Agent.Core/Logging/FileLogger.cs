@@ -29,11 +29,10 @@ internal sealed class FileLogger : ILogger
     {
         // Options are read on every call so a provider-level replacement applies without
         // recreating loggers.
-        var opt = _getOptions();
-        return logLevel >= opt.MinimumLevel;
+        return logLevel >= _getOptions().MinimumLevel;
     }
 
-    public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
     {
         if (!IsEnabled(logLevel))
             return;

@@ -16,11 +16,7 @@ public static class FileLoggerExtensions
 
         builder.Services.AddSingleton(opts);
         // The provider is created lazily by the container, which also disposes it.
-        builder.Services.AddSingleton<ILoggerProvider>(sp =>
-        {
-            var resolved = sp.GetRequiredService<FileLoggerOptions>();
-            return new FileLoggerProvider(resolved);
-        });
+        builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerOptions>()));
 
         return builder;
     }
